@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using System.Windows.Input;
 using System.Windows.Shapes;
 
@@ -26,7 +27,7 @@ namespace JoyRideTurboBuilder
             c.Children.Add(ring);
         }
 
-        private void AddPoly(Canvas c, string pts, string hex, double opacity)
+        private void AddPoly(Canvas c, string pts, string hex, double opacity = 1.0)
         {
             var pl = new Polygon
             {
@@ -541,6 +542,159 @@ namespace JoyRideTurboBuilder
             root.Children.Add(stackContainer);
 
             return root;
+        }
+
+        private FrameworkElement CreateThemedCard(string title, UIElement content)
+        {
+            var body = new StackPanel();
+            body.Children.Add(new TextBlock
+            {
+                Text = title,
+                FontFamily = FontMenu,
+                FontSize = 26,
+                FontWeight = FontWeights.Bold,
+                FontStretch = FontStretches.Condensed,
+                Foreground = B("#6E1A12"),
+                Margin = new Thickness(0, 0, 0, 4)
+            });
+            body.Children.Add(new Rectangle { Height = 1.6, Fill = B("#B8A57B"), Margin = new Thickness(0, 0, 0, 10) });
+            body.Children.Add(content);
+
+            return new Border
+            {
+                Background = new LinearGradientBrush(C("#F4EDD6"), C("#EFE6CB"), 90),
+                BorderBrush = B("#B8A57B"),
+                BorderThickness = new Thickness(1.6),
+                CornerRadius = new CornerRadius(6),
+                Padding = new Thickness(20, 12, 20, 16),
+                Effect = new System.Windows.Media.Effects.DropShadowEffect
+                {
+                    Color = Colors.Black,
+                    BlurRadius = 18,
+                    ShadowDepth = 5,
+                    Direction = 300,
+                    Opacity = 0.45
+                },
+                Child = body
+            };
+        }
+
+        private FrameworkElement CreateXboxButtonBadge(string letter, string fillHex, string strokeHex, double size)
+        {
+            BitmapImage art = letter == "A" ? _imgBtnA : (letter == "B" ? _imgBtnB : null);
+            if (art != null)
+            {
+                var img = new Image { Source = art, Width = size, Height = size, VerticalAlignment = VerticalAlignment.Center };
+                RenderOptions.SetBitmapScalingMode(img, BitmapScalingMode.HighQuality);
+                return img;
+            }
+
+            // Drawn face button: coloured disc with the letter in the glyph font
+            var badge = new Grid { Width = size, Height = size, VerticalAlignment = VerticalAlignment.Center };
+            badge.Children.Add(new Ellipse { Fill = B(fillHex), Stroke = B(strokeHex), StrokeThickness = Math.Max(1.5, size * 0.08) });
+            badge.Children.Add(new TextBlock
+            {
+                Text = letter,
+                FontFamily = FontGlyph,
+                FontSize = size * 0.56,
+                FontWeight = FontWeights.Black,
+                Foreground = Brushes.White,
+                HorizontalAlignment = HorizontalAlignment.Center,
+                VerticalAlignment = VerticalAlignment.Center,
+                Effect = new System.Windows.Media.Effects.DropShadowEffect { Color = C("#1E1A16"), BlurRadius = 2, ShadowDepth = 1, Opacity = 0.7 }
+            });
+            return badge;
+        }
+
+        private Brush CreateDistressedStampBrush(int width, int height, int seed, bool heavyWear)
+        {
+            // Alpha mask of a worn rubber stamp: noise blotches fade the ink, hashed pinholes drop it
+            double cut = heavyWear ? 0.46 : 0.3;
+            double pinholes = heavyWear ? 0.9 : 0.965;
+            var pixels = new byte[width * height * 4];
+            for (int y = 0; y < height; y++)
+            {
+                for (int x = 0; x < width; x++)
+                {
+                    double blotch = ValueNoise2D(x / 16.0, y / 11.0, seed) * 0.7 + ValueNoise2D(x / 4.0, y / 3.5, seed + 71) * 0.3;
+                    double ink = Clamp01((blotch - cut) / 0.14);
+                    if (Hash2D(x, y, seed + 313) > pinholes) ink *= 0.3;
+                    pixels[(y * width + x) * 4 + 3] = (byte)(ink * 255);
+                }
+            }
+
+            var bmp = BitmapSource.Create(width, height, 96, 96, PixelFormats.Bgra32, null, pixels, width * 4);
+            bmp.Freeze();
+            var brush = new ImageBrush(bmp) { Stretch = Stretch.Fill };
+            brush.Freeze();
+            return brush;
+        }
+
+        private UIElement CreateFooterBar()
+        {
+            Func<string, TextBlock> promptText = text => new TextBlock
+            {
+                Text = text,
+                FontFamily = FontMenu,
+                FontSize = 16,
+                FontWeight = FontWeights.Bold,
+                FontStretch = FontStretches.Condensed,
+                Foreground = B("#EFE6CB"),
+                VerticalAlignment = VerticalAlignment.Center,
+                Margin = new Thickness(0, 0, 22, 0)
+            };
+
+            _footerMousePrompts = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+            foreach (var hint in new[] { new[] { "Click", "Select" }, new[] { "Up/Down or W/S", "Move" }, new[] { "Enter", "Activate" }, new[] { "Esc", "Back / Cancel" }, new[] { "Drop", "a dump on the window" } })
+            {
+                _footerMousePrompts.Children.Add(new Border
+                {
+                    Background = B("#EFE6CB"),
+                    BorderBrush = B("#B8A57B"),
+                    BorderThickness = new Thickness(1.2),
+                    CornerRadius = new CornerRadius(3),
+                    Padding = new Thickness(6, 0, 6, 1),
+                    Margin = new Thickness(0, 0, 6, 0),
+                    VerticalAlignment = VerticalAlignment.Center,
+                    Child = new TextBlock { Text = hint[0], FontFamily = FontMenu, FontSize = 14, FontWeight = FontWeights.Bold, Foreground = B("#2A2216") }
+                });
+                _footerMousePrompts.Children.Add(promptText(hint[1]));
+            }
+
+            // The buttons PollController acts on
+            _footerControllerPrompts = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Visibility = Visibility.Collapsed };
+            foreach (var pad in new[] { new[] { "A", "#C4F83A", "#56B806", "Select" }, new[] { "B", "#FF5B45", "#B01E12", "Back" }, new[] { "X", "#4AA8FF", "#1B5FB8", "Browse Dump" }, new[] { "Y", "#FFD83A", "#B88E06", "Open Folder" } })
+            {
+                var badge = CreateXboxButtonBadge(pad[0], pad[1], pad[2], 24);
+                badge.Margin = new Thickness(0, 0, 6, 0);
+                _footerControllerPrompts.Children.Add(badge);
+                _footerControllerPrompts.Children.Add(promptText(pad[3]));
+            }
+
+            var right = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+            _footerStatus = promptText("");
+            right.Children.Add(_footerStatus);
+            if (_imgSonaBadge != null)
+            {
+                right.Children.Add(new Image { Source = _imgSonaBadge, Height = 30, VerticalAlignment = VerticalAlignment.Center });
+            }
+
+            var dock = new DockPanel();
+            DockPanel.SetDock(right, Dock.Right);
+            dock.Children.Add(right);
+            var prompts = new Grid();
+            prompts.Children.Add(_footerMousePrompts);
+            prompts.Children.Add(_footerControllerPrompts);
+            dock.Children.Add(prompts);
+
+            return new Border
+            {
+                Background = new LinearGradientBrush(Color.FromArgb(230, 30, 22, 14), Color.FromArgb(245, 9, 9, 9), 90),
+                BorderBrush = B("#B8A57B"),
+                BorderThickness = new Thickness(0, 2, 0, 0),
+                Padding = new Thickness(28, 0, 24, 0),
+                Child = dock
+            };
         }
 
         private Brush CreatePaperBrush()

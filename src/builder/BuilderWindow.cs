@@ -138,13 +138,9 @@ namespace JoyRideTurboBuilder {
             Drop += OnWindowDrop;
             PreviewKeyDown += OnWindowKeyDown;
             PreviewMouseMove += OnWindowMouseMove;
-            PreviewMouseDown += delegate { SetInputMode(false); };
-            SizeChanged += delegate { UpdateUiScale(); };
-            Closed += delegate {
-                try { if (_avatarSpinTimer != null) _avatarSpinTimer.Stop(); } catch { }
-                try { if (_sonaPreview != null) { _sonaPreview.Dispose(); _sonaPreview = null; } } catch { }
-                try { Environment.Exit(0); } catch { }
-            };
+            PreviewMouseDown += OnWindowMouseDown;
+            SizeChanged += OnWindowSizeChanged;
+            Closed += OnWindowClosed;
 
             DetectWorkspacePaths();
             InitDefaultControls();

@@ -1,9 +1,11 @@
 using System;
 using System.IO;
+using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
+using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Diagnostics;
 using System.Windows.Threading;
@@ -376,6 +378,120 @@ namespace JoyRideTurboBuilder
             grid.Children.Add(_avatarPreviewStage);
             RefreshAvatarStatusUi(null);
             return CreateThemedCard("Xbox 360 Avatar (Powered by 360sona)", grid);
+        }
+
+        private string GetAvatarManifestPath()
+        {
+            return System.IO.Path.Combine(System.IO.Path.GetDirectoryName(GetControlsIniPath()), "avatar_manifest.bin");
+        }
+
+        private async void FetchAvatarFromUrlAsync(string url, string gamertag, string busyMessage)
+        {
+            RefreshAvatarStatusUi(busyMessage);
+            try
+            {
+                byte[] manifest;
+                using (var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) })
+                {
+                    manifest = await http.GetByteArrayAsync(url);
+                }
+                File.WriteAllBytes(GetAvatarManifestPath(), manifest);
+                _avatarGamertag = gamertag;
+                SaveControlsConfig();
+                RequestAvatarPreview(manifest, true);
+                RefreshAvatarStatusUi(string.IsNullOrEmpty(gamertag)
+                    ? "Saved a random plain avatar - it will drive with you in-game."
+                    : "Saved the avatar of \"" + gamertag + "\" - it will drive with you in-game.");
+            }
+            catch (Exception ex)
+            {
+                RefreshAvatarStatusUi("360sona fetch failed: " + ex.Message + " (your saved avatar is unchanged).");
+                if (_avatarPreviewOverlayText != null)
+                {
+                    _avatarPreviewOverlayText.Text = "Fetch failed: " + ex.Message;
+                }
+            }
+        }
+
+        private void RefreshAvatarStatusUi(string message)
+        {
+            if (_avatarStatusText == null) return;
+            if (message == null)
+            {
+                string racer = string.IsNullOrEmpty(_playerName) ? "User (default)" : "\"" + _playerName + "\"";
+                string avatar = !File.Exists(GetAvatarManifestPath()) ? "none yet"
+                    : (string.IsNullOrEmpty(_avatarGamertag) ? "random plain avatar" : "Gamertag \"" + _avatarGamertag + "\"");
+                message = "Racer name: " + racer + "  ·  Saved avatar: " + avatar;
+            }
+            _avatarStatusText.Text = message;
+        }
+
+        private void RequestAvatarPreview(byte[] manifest, bool resetView)
+        {
+            _avatarPreviewManifest = manifest;
+            if (resetView)
+            {
+                _avatarPreviewTurn = 14.0f;
+                _avatarPreviewPitch = 4.0f;
+                _avatarPreviewZoom = 1.0f;
+            }
+            if (_sonaPreview == null)
+            {
+                _sonaPreview = new SonaPreviewEngine(OnSonaPreviewFrame);
+            }
+            _sonaPreview.RequestRender(manifest, _avatarPreviewTurn, _avatarPreviewPitch, _avatarPreviewZoom, _avatarPreviewPreset, _avatarPreviewClip, _avatarPreviewTime);
+        }
+
+        private void OnSonaPreviewFrame(int width, int height, byte[] bgra)
+        {
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                // A frame that arrives after ClearAvatarPreview is dropped
+                if (_avatarPreviewManifest == null || _avatarPreviewImage == null) return;
+                if (_avatarPreviewBitmap == null || _avatarPreviewBitmap.PixelWidth != width || _avatarPreviewBitmap.PixelHeight != height)
+                {
+                    _avatarPreviewBitmap = new WriteableBitmap(width, height, 96, 96, PixelFormats.Bgra32, null);
+                    _avatarPreviewImage.Source = _avatarPreviewBitmap;
+                }
+                _avatarPreviewBitmap.WritePixels(new Int32Rect(0, 0, width, height), bgra, width * 4, 0);
+                _avatarPreviewOverlayText.Text = "Drag to turn and tilt  ·  mouse wheel to zoom";
+            }));
+        }
+
+        private void ClearAvatarPreview()
+        {
+            _avatarPreviewManifest = null;
+            _avatarPreviewBitmap = null;
+            if (_avatarPreviewImage != null) _avatarPreviewImage.Source = null;
+            if (_avatarPreviewOverlayText != null) _avatarPreviewOverlayText.Text = "Fetch a Gamertag or Roll Random to preview in 3D";
+        }
+
+        private void LoadSavedAvatarPreviewIfPresent()
+        {
+            string path = GetAvatarManifestPath();
+            if (_avatarPreviewManifest != null || !File.Exists(path)) return;
+            try { RequestAvatarPreview(File.ReadAllBytes(path), true); } catch { }
+        }
+
+        private FrameworkElement CreateLaunchPage()
+        {
+            var panel = new StackPanel();
+            _launchStatusText = new TextBlock
+            {
+                FontFamily = new FontFamily("Segoe UI Semibold"),
+                FontSize = 13,
+                Foreground = B("#2A2115"),
+                TextWrapping = TextWrapping.Wrap,
+                Margin = new Thickness(0, 0, 0, 14)
+            };
+            panel.Children.Add(_launchStatusText);
+
+            _launchBigBtn = CreateActionButton("Launch Joy Ride Turbo", "#2E9A18", "#1C630C", LaunchBuiltGame);
+            _launchBigBtn.Padding = new Thickness(34, 12, 34, 12);
+            _launchBigBtn.FontSize = 24;
+            _launchBigBtn.HorizontalAlignment = HorizontalAlignment.Left;
+            panel.Children.Add(_launchBigBtn);
+            return CreateThemedCard("Launch Game", panel);
         }
 
         private FrameworkElement CreateLegalPage()

@@ -584,6 +584,283 @@ namespace JoyRideTurboBuilder
             }
         }
 
+        private FrameworkElement CreateBuildPage()
+        {
+            var panel = new StackPanel();
+
+            _dumpBadgeText = new TextBlock { FontFamily = FontMenu, FontSize = 15, FontWeight = FontWeights.Bold, FontStretch = FontStretches.Condensed, Foreground = Brushes.White };
+            _dumpBadge = new Border { CornerRadius = new CornerRadius(3), Padding = new Thickness(9, 2, 9, 2), Margin = new Thickness(0, 0, 12, 0), VerticalAlignment = VerticalAlignment.Center, Child = _dumpBadgeText };
+            _dumpTitleText = new TextBlock { FontFamily = new FontFamily("Segoe UI Bold"), FontSize = 13, Foreground = B("#2B2114"), TextTrimming = TextTrimming.CharacterEllipsis };
+            _dumpDetailText = new TextBlock { FontFamily = new FontFamily("Segoe UI"), FontSize = 11.5, Foreground = B("#5A4C34"), TextWrapping = TextWrapping.Wrap };
+            var dumpDock = new DockPanel();
+            DockPanel.SetDock(_dumpBadge, Dock.Left);
+            dumpDock.Children.Add(_dumpBadge);
+            dumpDock.Children.Add(new StackPanel { VerticalAlignment = VerticalAlignment.Center, Children = { _dumpTitleText, _dumpDetailText } });
+            _dumpDropZone = new Border
+            {
+                Background = B("#FBF7E8"),
+                BorderBrush = B("#B8A57B"),
+                BorderThickness = new Thickness(1.6),
+                CornerRadius = new CornerRadius(5),
+                Padding = new Thickness(12, 10, 12, 10),
+                Cursor = Cursors.Hand,
+                Child = dumpDock
+            };
+            _dumpDropZone.MouseLeftButtonDown += delegate { BrowseForDump(); };
+            panel.Children.Add(_dumpDropZone);
+
+            var stepsRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 12, 0, 8) };
+            foreach (string step in new[] { "Verify Dump", "Extract", "Recompile", "Configure", "Compile" })
+            {
+                var dot = new Border { Width = 13, Height = 13, CornerRadius = new CornerRadius(6.5), BorderThickness = new Thickness(2), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) };
+                var label = new TextBlock { Text = step, FontFamily = FontMenu, FontSize = 15, FontWeight = FontWeights.Bold, FontStretch = FontStretches.Condensed, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 18, 0) };
+                _stepDots.Add(dot);
+                _stepLabels.Add(label);
+                stepsRow.Children.Add(dot);
+                stepsRow.Children.Add(label);
+            }
+            panel.Children.Add(stepsRow);
+
+            _progressLabel = new TextBlock { FontFamily = new FontFamily("Segoe UI Semibold"), FontSize = 11.8, Foreground = B("#2C2215") };
+            _progressPctText = new TextBlock { FontFamily = FontMenu, FontSize = 15, FontWeight = FontWeights.Bold, Foreground = B("#6E1A12") };
+            var progressRow = new DockPanel { Margin = new Thickness(0, 0, 0, 3) };
+            DockPanel.SetDock(_progressPctText, Dock.Right);
+            progressRow.Children.Add(_progressPctText);
+            progressRow.Children.Add(_progressLabel);
+            panel.Children.Add(progressRow);
+
+            _progressFillCol = new ColumnDefinition { Width = new GridLength(0, GridUnitType.Star) };
+            _progressRestCol = new ColumnDefinition { Width = new GridLength(100, GridUnitType.Star) };
+            var bar = new Grid { Height = 14 };
+            bar.ColumnDefinitions.Add(_progressFillCol);
+            bar.ColumnDefinitions.Add(_progressRestCol);
+            _progressFill = new Border { CornerRadius = new CornerRadius(2), Background = new LinearGradientBrush(C("#8BF06A"), C("#2E9A18"), 90) };
+            bar.Children.Add(_progressFill);
+            panel.Children.Add(new Border { Background = B("#E5DEC3"), BorderBrush = B("#B8A57B"), BorderThickness = new Thickness(1.3), CornerRadius = new CornerRadius(3), Padding = new Thickness(1), Child = bar });
+            ResetSteps();
+            SetProgress(0, "Ready to build.");
+
+            _logBox = new TextBox
+            {
+                IsReadOnly = true,
+                Focusable = false,
+                Height = 150,
+                TextWrapping = TextWrapping.Wrap,
+                VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+                FontFamily = new FontFamily("Consolas"),
+                FontSize = 11,
+                Background = B("#FBF7E8"),
+                Foreground = B("#241B10"),
+                BorderBrush = B("#B8A57B"),
+                BorderThickness = new Thickness(1.3),
+                Padding = new Thickness(6, 4, 6, 4),
+                Margin = new Thickness(0, 10, 0, 10)
+            };
+            panel.Children.Add(_logBox);
+
+            var actions = new StackPanel { Orientation = Orientation.Horizontal };
+            _buildActionBtn = CreateActionButton("Build PC Port", "#2E9A18", "#1C630C", delegate
+            {
+                if (_isBuilding) OnBackOrCancel();
+                else StartBuildAsync();
+            });
+            actions.Children.Add(_buildActionBtn);
+            _launchQuickBtn = CreateActionButton("Launch Game", "#2874A6", "#1B4F72", LaunchBuiltGame);
+            _launchQuickBtn.Margin = new Thickness(10, 0, 0, 0);
+            _launchQuickBtn.IsEnabled = File.Exists(_outputExe);
+            actions.Children.Add(_launchQuickBtn);
+            panel.Children.Add(actions);
+
+            return CreateThemedCard("Build PC Port", panel);
+        }
+
+        private async void StartBuildAsync()
+        {
+            if (_isBuilding) return;
+            if (_dumpKind != "XEX2" && _dumpKind != "STFS")
+            {
+                AppendLog("[Build] Select a valid Joy Ride Turbo dump (STFS package or default.xex) first.");
+                return;
+            }
+            if (string.IsNullOrEmpty(_sdkRoot))
+            {
+                AppendLog("[Build] ReXGlue SDK not found (rexglue-sdk\\win-amd64\\bin\\rexglue.exe) - see Installed Requirements.");
+                return;
+            }
+            string vsPath = FindVisualStudioPath();
+            string cmakeExe = FindOnPath("cmake.exe");
+            if (string.IsNullOrEmpty(vsPath) && string.IsNullOrEmpty(cmakeExe))
+            {
+                AppendLog("[Build] Neither Visual Studio nor cmake.exe was found - see Installed Requirements.");
+                return;
+            }
+
+            _isBuilding = true;
+            _buildCts = new CancellationTokenSource();
+            CancellationToken ct = _buildCts.Token;
+            _buildActionBtn.Content = "Cancel Build";
+            ResetSteps();
+            try
+            {
+                string dump = _dumpPath;
+                SetStepState(0, "active", 2, "Verifying dump...");
+                string hash = await Task.Run(() => CurrentDumpShortHash());
+                AppendLog("[Verify] " + _dumpKind + " dump " + dump + " (sha256 " + hash + ")");
+                SetStepState(0, "done", 10, "Dump verified.");
+
+                ct.ThrowIfCancellationRequested();
+                SetStepState(1, "active", 12, "Extracting default.xex...");
+                string extractDir = Path.Combine(_portRoot, "extracted");
+                string xexTarget = Path.Combine(extractDir, "default.xex");
+                if (_dumpKind == "STFS")
+                {
+                    int count = await Task.Run(() => StfsPackage.ExtractAll(dump, extractDir));
+                    AppendLog("[Extract] " + count + " files extracted from the STFS package to " + extractDir);
+                }
+                else if (!string.Equals(Path.GetFullPath(dump), Path.GetFullPath(xexTarget), StringComparison.OrdinalIgnoreCase))
+                {
+                    Directory.CreateDirectory(extractDir);
+                    await Task.Run(() => File.Copy(dump, xexTarget, true));
+                    AppendLog("[Extract] Copied " + dump + " to " + xexTarget);
+                }
+                else
+                {
+                    AppendLog("[Extract] The dump already is " + xexTarget);
+                }
+                SetStepState(1, "done", 20, "default.xex ready.");
+
+                ct.ThrowIfCancellationRequested();
+                SetStepState(2, "active", 22, "Recompiling PowerPC code with ReXGlue...");
+                await RunBuildToolAsync("Recompile", Path.Combine(_sdkRoot, "bin", "rexglue.exe"), "codegen joy_ride_turbo_manifest.toml", ct);
+                SetStepState(2, "done", 45, "Recompiled.");
+
+                // ReXGlue projects find the SDK through REXSDK; child processes inherit it
+                Environment.SetEnvironmentVariable("REXSDK", _sdkRoot);
+                SetStepState(3, "active", 47, "Configuring CMake (win-amd64)...");
+                await RunCMakeAsync("Configure", "--preset win-amd64", vsPath, cmakeExe, ct);
+                SetStepState(3, "done", 55, "Configured.");
+
+                SetStepState(4, "active", 57, "Compiling joy_ride_turbo.exe...");
+                await RunCMakeAsync("Compile", "--build out/build/win-amd64 --config Release", vsPath, cmakeExe, ct);
+                SetStepState(4, "done", 100, "Build complete.");
+
+                string exe = Path.Combine(_portRoot, "out", "build", "win-amd64", "Release", "joy_ride_turbo.exe");
+                if (File.Exists(exe))
+                {
+                    _outputExe = exe;
+                    SaveControlsConfig();
+                    _launchQuickBtn.IsEnabled = true;
+                    AppendLog("[Build] Done: " + exe);
+                }
+                else
+                {
+                    AppendLog("[Build] The build finished but " + exe + " was not found.");
+                }
+            }
+            catch (OperationCanceledException)
+            {
+                AppendLog("[Build] Build cancelled.");
+                SetProgress(0, "Build cancelled.");
+            }
+            catch (Exception ex)
+            {
+                AppendLog("[Build] Build failed: " + ex.Message);
+                SetProgress(0, "Build failed: " + ex.Message);
+            }
+            finally
+            {
+                _isBuilding = false;
+                _buildCts.Dispose();
+                _buildCts = null;
+                _buildActionBtn.Content = "Build PC Port";
+            }
+        }
+
+        private async Task RunBuildToolAsync(string step, string file, string args, CancellationToken ct)
+        {
+            AppendLog("[" + step + "] " + file + " " + args);
+            int code = await RunProcessAsync(file, args, _portRoot, ct);
+            if (code != 0)
+            {
+                throw new InvalidOperationException(step + " step exited with code " + code + ".");
+            }
+        }
+
+        // Inside Visual Studio's developer environment (its CMake, Ninja and clang-cl on PATH) when there is one
+        private Task RunCMakeAsync(string step, string cmakeArgs, string vsPath, string cmakeExe, CancellationToken ct)
+        {
+            if (string.IsNullOrEmpty(vsPath))
+            {
+                return RunBuildToolAsync(step, cmakeExe, cmakeArgs, ct);
+            }
+            string devCmd = Path.Combine(vsPath, "Common7", "Tools", "VsDevCmd.bat");
+            return RunBuildToolAsync(step, "cmd.exe", "/s /c \"\"" + devCmd + "\" -arch=amd64 -host_arch=amd64 && cmake " + cmakeArgs + "\"", ct);
+        }
+
+        private FrameworkElement CreateToolchainPage()
+        {
+            _toolchainList = new StackPanel();
+            return CreateThemedCard("Installed Requirements", _toolchainList);
+        }
+
+        private void RefreshToolchainUi()
+        {
+            string vsPath = FindVisualStudioPath();
+            string manifest = Path.Combine(_portRoot, "joy_ride_turbo_manifest.toml");
+            _toolchainList.Children.Clear();
+            AddRequirementRow("ReXGlue SDK", _sdkRoot, "Put the ReXGlue SDK in rexglue-sdk\\win-amd64 (with bin\\rexglue.exe) inside the port folder.");
+            AddRequirementRow("Port workspace", File.Exists(manifest) ? manifest : "", "Run the builder from the port folder that holds joy_ride_turbo_manifest.toml.");
+            AddRequirementRow("Visual Studio", vsPath, "Install Visual Studio 2022 with the \"Desktop development with C++\" workload.");
+            AddRequirementRow("CMake", FindBuildTool("cmake.exe", vsPath, @"Common7\IDE\CommonExtensions\Microsoft\CMake\CMake\bin"), "Install CMake, or Visual Studio's \"C++ CMake tools for Windows\".");
+            AddRequirementRow("Ninja", FindBuildTool("ninja.exe", vsPath, @"Common7\IDE\CommonExtensions\Microsoft\CMake\Ninja"), "Install Ninja, or Visual Studio's \"C++ CMake tools for Windows\".");
+            AddRequirementRow("clang-cl", FindBuildTool("clang-cl.exe", vsPath, @"VC\Tools\Llvm\x64\bin"), "Install Visual Studio's \"C++ Clang Compiler for Windows\" (or LLVM).");
+        }
+
+        private void AddRequirementRow(string name, string foundPath, string installHint)
+        {
+            bool found = !string.IsNullOrEmpty(foundPath);
+            var dock = new DockPanel();
+            var badge = new Border
+            {
+                Width = 78,
+                CornerRadius = new CornerRadius(3),
+                Padding = new Thickness(0, 2, 0, 2),
+                Margin = new Thickness(0, 0, 10, 0),
+                VerticalAlignment = VerticalAlignment.Center,
+                Background = found ? B("#2E7D32") : B("#7A1A1A"),
+                Child = new TextBlock { Text = found ? "FOUND" : "MISSING", FontFamily = FontMenu, FontSize = 14, FontWeight = FontWeights.Bold, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center }
+            };
+            DockPanel.SetDock(badge, Dock.Left);
+            dock.Children.Add(badge);
+            dock.Children.Add(new StackPanel
+            {
+                Children =
+                {
+                    new TextBlock { Text = name, FontFamily = new FontFamily("Segoe UI Bold"), FontSize = 12.5, Foreground = B("#2B2114") },
+                    new TextBlock { Text = found ? foundPath : installHint, FontFamily = new FontFamily("Segoe UI"), FontSize = 11.2, Foreground = found ? B("#322616") : B("#8A4200"), TextWrapping = TextWrapping.Wrap }
+                }
+            });
+            _toolchainList.Children.Add(new Border
+            {
+                Background = B("#F4EDD6"),
+                BorderBrush = B("#C9B78C"),
+                BorderThickness = new Thickness(1),
+                CornerRadius = new CornerRadius(4),
+                Padding = new Thickness(8, 4, 8, 4),
+                Margin = new Thickness(0, 0, 0, 5),
+                Child = dock
+            });
+        }
+
+        // On PATH, else bundled under the Visual Studio found
+        private static string FindBuildTool(string exe, string vsPath, string vsSubDir)
+        {
+            string onPath = FindOnPath(exe);
+            if (onPath != "" || string.IsNullOrEmpty(vsPath)) return onPath;
+            string bundled = Path.Combine(vsPath, vsSubDir, exe);
+            return File.Exists(bundled) ? bundled : "";
+        }
+
         private static string FindOnPath(string exe)
         {
             string p = Environment.GetEnvironmentVariable("PATH") ?? "";

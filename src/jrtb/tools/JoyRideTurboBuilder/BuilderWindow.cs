@@ -729,7 +729,6 @@ namespace JoyRideTurboBuilder
                 }
                 SetStepState(1, "done", 20, "default.xex ready.");
 
-                ct.ThrowIfCancellationRequested();
                 SetStepState(2, "active", 22, "Recompiling PowerPC code with ReXGlue...");
                 await RunBuildToolAsync("Recompile", Path.Combine(_sdkRoot, "bin", "rexglue.exe"), "codegen joy_ride_turbo_manifest.toml", ct);
                 SetStepState(2, "done", 45, "Recompiled.");
@@ -778,6 +777,7 @@ namespace JoyRideTurboBuilder
 
         private async Task RunBuildToolAsync(string step, string file, string args, CancellationToken ct)
         {
+            ct.ThrowIfCancellationRequested();
             AppendLog("[" + step + "] " + file + " " + args);
             int code = await RunProcessAsync(file, args, _portRoot, ct);
             if (code != 0)

@@ -58,6 +58,11 @@ namespace JoyRideTurboBuilder
                 {
                     if (entry == null) continue;
                     string path = Path.Combine(outDir, RelativePath(entries, entry));
+                    string inside = Path.GetRelativePath(outDir, path);
+                    if (inside == ".." || inside.StartsWith(".." + Path.DirectorySeparatorChar) || Path.IsPathRooted(inside))
+                    {
+                        throw new InvalidDataException("STFS entry '" + entry.Name + "' points outside the output folder.");
+                    }
                     if (entry.IsFolder)
                     {
                         Directory.CreateDirectory(path);

@@ -45,6 +45,16 @@ public class StfsPackageTests : IDisposable
         Assert.Contains("scattered.bin", error.Message);
     }
 
+    [Fact]
+    public void RefusesEntryThatPointsOutsideTheOutputFolder()
+    {
+        string package = WritePackage(1, ("../escape.bin", 0xFFFF, false, true, new byte[100]));
+
+        var error = Assert.Throws<InvalidDataException>(() => StfsPackage.ExtractAll(package, Path.Combine(_dir, "out")));
+        Assert.Contains("../escape.bin", error.Message);
+        Assert.False(File.Exists(Path.Combine(_dir, "escape.bin")));
+    }
+
     // Lays a package out as the console does: a level-0 hash table before every 0xAA data blocks and the
     // level-1 table before the second group, each stored twice unless bit 0 of the block separation is set.
     private string WritePackage(byte blockSeparation, params (string Name, int Parent, bool Folder, bool Consecutive, byte[] Data)[] entries)

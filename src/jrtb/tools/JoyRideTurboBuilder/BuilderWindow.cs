@@ -560,7 +560,7 @@ namespace JoyRideTurboBuilder
             p.OutputDataReceived += (s, e) => { if (!string.IsNullOrEmpty(e.Data)) AppendLog(e.Data); };
             p.ErrorDataReceived += (s, e) => { if (!string.IsNullOrEmpty(e.Data)) AppendLog(e.Data); };
             p.Exited += (s, e) => tcs.TrySetResult(p.ExitCode);
-            ct.Register(() => { try { if (!p.HasExited) p.Kill(); } catch { } tcs.TrySetCanceled(); });
+            ct.Register(() => { try { if (!p.HasExited) p.Kill(true); } catch { } tcs.TrySetCanceled(); });
             p.Start();
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();

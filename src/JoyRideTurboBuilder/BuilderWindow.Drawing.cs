@@ -261,7 +261,7 @@ namespace JoyRideTurboBuilder
                 ClipToBounds = false
             };
 
-            // 1. Main Menu gothic stamped header (shifted away from the left edge)
+            // Main Menu gothic stamped header (shifted away from the left edge)
             var headerGrid = new Grid
             {
                 Margin = new Thickness(66, 0, 24, 68),
@@ -351,7 +351,7 @@ namespace JoyRideTurboBuilder
                 stackContainer.Children.Add(underline);
             }
 
-            // 2. Distinct Ribbon Buttons & Punchlist
+            // Ribbon menu rows
             var menus = new[]
             {
                 new[] { "Build PC Port", "build" },
@@ -380,7 +380,7 @@ namespace JoyRideTurboBuilder
                 };
 
                 // Subtle alternating shading for distinct options
-                int rowIdx = menus.Length == 0 ? 0 : (Array.IndexOf(menus, m) >= 0 ? Array.IndexOf(menus, m) : 0);
+                int rowIdx = Array.IndexOf(menus, m);
                 var subtleBg = new Border
                 {
                     Margin = new Thickness(-14, 2, 64, 2), // keep away from the right edge
@@ -436,10 +436,7 @@ namespace JoyRideTurboBuilder
                 };
 
                 // Xbox button badge shown on the active row
-                string badgeChr = "A";
-                string badgeFill = "#C4F83A";
-                string badgeStroke = "#56B806";
-                var buttonBadge = CreateXboxButtonBadge(badgeChr, badgeFill, badgeStroke, 26);
+                var buttonBadge = CreateXboxButtonBadge("A", "#C4F83A", "#56B806", 26);
                 buttonBadge.Margin = new Thickness(0, 0, 14, 0);
                 buttonBadge.Visibility = System.Windows.Visibility.Hidden;
                 innerRow.Children.Add(buttonBadge);

@@ -93,10 +93,10 @@ namespace JoyRideTurboBuilder
                 if (k == Key.Escape) { CancelControlCapture(); SetControlsStatus("Rebind cancelled."); }
                 else
                 {
-                    string rn = WpfKeyToRexName(k);
-                    if (!string.IsNullOrEmpty(rn))
+                    string rexKey = WpfKeyToRexName(k);
+                    if (!string.IsNullOrEmpty(rexKey))
                     {
-                        string res = BindKeyboardSlotClean(_capturingKeySetting, _capturingKeySlot, rn);
+                        string res = BindKeyboardSlotClean(_capturingKeySetting, _capturingKeySlot, rexKey);
                         SaveControlsConfig();
                         SetControlsStatus(res);
                         CancelControlCapture();
@@ -238,8 +238,7 @@ namespace JoyRideTurboBuilder
 
                 if (captureToken != null)
                 {
-                    string action = _capturingPadAction;
-                    string res = BindPadActionWithSwap(action, captureToken);
+                    string res = BindPadActionWithSwap(_capturingPadAction, captureToken);
                     SaveControlsConfig();
                     CancelControlCapture();
                     SetControlsStatus(res);
@@ -371,7 +370,7 @@ namespace JoyRideTurboBuilder
             {
                 _dumpTitleText.Text = "Drop your Xbox 360 Joy Ride Turbo dump here (or click to browse)";
                 _dumpDetailText.Text = "Accepts legally dumped STFS XBLA package (5841125E) or extracted default.xex - stays 100% offline on your PC.";
-                _dumpBadge.Background = (Brush)B("#7A1A1A");
+                _dumpBadge.Background = B("#7A1A1A");
                 _dumpBadgeText.Text = "NO DUMP";
             }
             else
@@ -380,14 +379,14 @@ namespace JoyRideTurboBuilder
                 {
                     _dumpTitleText.Text = System.IO.Path.GetFileName(_dumpPath) + "  (" + (_dumpKind == "XEX2" ? "Extracted XEX2" : "XBLA STFS Package") + ")";
                     _dumpDetailText.Text = _dumpPath;
-                    _dumpBadge.Background = (Brush)B("#2E7D32");
+                    _dumpBadge.Background = B("#2E7D32");
                     _dumpBadgeText.Text = "VALID " + _dumpKind;
                 }
                 else
                 {
                     _dumpTitleText.Text = "Unrecognized file: " + System.IO.Path.GetFileName(_dumpPath);
                     _dumpDetailText.Text = "Expected Xbox 360 XEX2 or STFS (LIVE/PIRS/CON) dump of Joy Ride Turbo (Title ID 5841125E).";
-                    _dumpBadge.Background = (Brush)B("#B03018");
+                    _dumpBadge.Background = B("#B03018");
                     _dumpBadgeText.Text = "INVALID";
                 }
             }
@@ -471,9 +470,9 @@ namespace JoyRideTurboBuilder
         {
             for (int i = 0; i < _stepDots.Count; i++)
             {
-                _stepDots[i].Background = (Brush)B("#323842");
-                _stepDots[i].BorderBrush = (Brush)B("#596270");
-                _stepLabels[i].Foreground = (Brush)B("#9CA6B2");
+                _stepDots[i].Background = B("#323842");
+                _stepDots[i].BorderBrush = B("#596270");
+                _stepLabels[i].Foreground = B("#9CA6B2");
             }
             SetProgress(0, "Starting build...");
         }
@@ -489,16 +488,16 @@ namespace JoyRideTurboBuilder
                         if (state == "active")
                         {
                             // amber active marker
-                            _stepDots[idx].Background = (Brush)B("#E88B00");
-                            _stepDots[idx].BorderBrush = (Brush)B("#FFE17D");
-                            _stepLabels[idx].Foreground = (Brush)B("#8C4800");
+                            _stepDots[idx].Background = B("#E88B00");
+                            _stepDots[idx].BorderBrush = B("#FFE17D");
+                            _stepLabels[idx].Foreground = B("#8C4800");
                         }
                         else if (state == "done")
                         {
                             // green done marker
-                            _stepDots[idx].Background = (Brush)B("#38A81E");
-                            _stepDots[idx].BorderBrush = (Brush)B("#8BF06A");
-                            _stepLabels[idx].Foreground = (Brush)B("#216A12");
+                            _stepDots[idx].Background = B("#38A81E");
+                            _stepDots[idx].BorderBrush = B("#8BF06A");
+                            _stepLabels[idx].Foreground = B("#216A12");
                         }
                     }
                     SetProgress(pct, msg);

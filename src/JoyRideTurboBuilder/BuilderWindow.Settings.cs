@@ -552,13 +552,13 @@ namespace JoyRideTurboBuilder
                 return key.ToString();
 
             if (key >= Key.D0 && key <= Key.D9)
-                return ((int)(key - Key.D0)).ToString();
+                return (key - Key.D0).ToString();
 
             if (key >= Key.F1 && key <= Key.F12)
                 return key.ToString();
 
             if (key >= Key.NumPad0 && key <= Key.NumPad9)
-                return "Numpad" + ((int)(key - Key.NumPad0));
+                return "Numpad" + (key - Key.NumPad0);
 
             switch (key)
             {

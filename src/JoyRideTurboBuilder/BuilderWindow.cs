@@ -212,8 +212,8 @@ namespace JoyRideTurboBuilder {
             string outExe = Path.Combine(_portRoot, "out", "build", "win-amd64", "Release", "joy_ride_turbo.exe");
             if (File.Exists(outExe)) _outputExe = outExe;
 
-            string[] dp = { Path.Combine(_portRoot, "extracted", "default.xex"), Path.Combine(parent, "extracted", "default.xex") };
-            foreach(string p in dp) if(File.Exists(p)) { _dumpPath = p; _dumpKind = InspectDumpHeader(p); break; }
+            string[] dumpCands = { Path.Combine(_portRoot, "extracted", "default.xex"), Path.Combine(parent, "extracted", "default.xex") };
+            foreach(string p in dumpCands) if(File.Exists(p)) { _dumpPath = p; _dumpKind = InspectDumpHeader(p); break; }
         }
 
         private void LoadMenuAssets() {
@@ -264,7 +264,7 @@ namespace JoyRideTurboBuilder {
             if (_uiScale == null || _scaledRoot == null) return;
             double ww = ActualWidth, wh = ActualHeight;
             if (ww < 100 || wh < 100) return;
-            if (Content is FrameworkElement root2 && root2.ActualWidth > 100 && root2.ActualHeight > 100) { ww = root2.ActualWidth; wh = root2.ActualHeight; }
+            if (Content is FrameworkElement root && root.ActualWidth > 100 && root.ActualHeight > 100) { ww = root.ActualWidth; wh = root.ActualHeight; }
             double s = Math.Min(ww / 1280.0, wh / 720.0);
             s = Math.Max(0.6, Math.Min(4.0, s));
             _uiScale.ScaleX = s; _uiScale.ScaleY = s;
@@ -274,14 +274,13 @@ namespace JoyRideTurboBuilder {
             Grid root = new Grid { Background = B("#090909"), ClipToBounds = true };
             _uiScale = new ScaleTransform(1, 1);
             _scaledRoot = new Grid { ClipToBounds = true, LayoutTransform = _uiScale };
-            Grid arena = _scaledRoot;
 
             if (_imgBackdrop != null) {
                  var backdrop = new Image { Source = _imgBackdrop, Stretch = Stretch.Fill, HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch };
                  RenderOptions.SetBitmapScalingMode(backdrop, BitmapScalingMode.HighQuality);
-                 arena.Children.Add(backdrop);
+                 _scaledRoot.Children.Add(backdrop);
             } else {
-                 arena.Children.Add(CreateDesertCanyonBackdrop());
+                 _scaledRoot.Children.Add(CreateDesertCanyonBackdrop());
             }
 
             Grid viewportGrid = new Grid();
@@ -307,7 +306,7 @@ namespace JoyRideTurboBuilder {
             UIElement footer = CreateFooterBar();
             Grid.SetRow(footer, 1);
             viewportGrid.Children.Add(footer);
-            arena.Children.Add(viewportGrid);
+            _scaledRoot.Children.Add(viewportGrid);
 
             _pages["build"] = CreateBuildPage();
             _pages["options"] = CreateOptionsPage();

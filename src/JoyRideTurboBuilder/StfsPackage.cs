@@ -102,8 +102,13 @@ namespace JoyRideTurboBuilder
         private static string RelativePath(List<Entry> entries, Entry entry)
         {
             string path = entry.Name;
+            var seen = new HashSet<int>();
             for (int p = entry.Parent; p != 0xFFFF && p < entries.Count && entries[p] != null; p = entries[p].Parent)
             {
+                if (!seen.Add(p))
+                {
+                    throw new InvalidDataException("STFS entry '" + entry.Name + "' has a parent folder chain that loops.");
+                }
                 path = Path.Combine(entries[p].Name, path);
             }
             return path;

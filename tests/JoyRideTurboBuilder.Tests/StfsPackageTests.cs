@@ -55,6 +55,15 @@ public class StfsPackageTests : IDisposable
         Assert.False(File.Exists(Path.Combine(_dir, "escape.bin")));
     }
 
+    [Fact]
+    public void RefusesEntryWhoseParentChainLoops()
+    {
+        string package = WritePackage(1, ("media", 0, true, true, null));
+
+        var error = Assert.Throws<InvalidDataException>(() => StfsPackage.ExtractAll(package, Path.Combine(_dir, "out")));
+        Assert.Contains("media", error.Message);
+    }
+
     // Lays a package out as the console does: a level-0 hash table before every 0xAA data blocks and the
     // level-1 table before the second group, each stored twice unless bit 0 of the block separation is set.
     private string WritePackage(byte blockSeparation, params (string Name, int Parent, bool Folder, bool Consecutive, byte[] Data)[] entries)

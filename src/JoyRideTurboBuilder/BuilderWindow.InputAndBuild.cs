@@ -539,10 +539,10 @@ namespace JoyRideTurboBuilder
             catch { }
         }
 
-        private Task<int> RunProcessAsync(string file, string args, string workDir, CancellationToken ct)
+        private async Task<int> RunProcessAsync(string file, string args, string workDir, CancellationToken ct)
         {
             var tcs = new TaskCompletionSource<int>();
-            var p = new Process
+            using var p = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {
@@ -559,11 +559,14 @@ namespace JoyRideTurboBuilder
             p.OutputDataReceived += (s, e) => { if (!string.IsNullOrEmpty(e.Data)) AppendLog(e.Data); };
             p.ErrorDataReceived += (s, e) => { if (!string.IsNullOrEmpty(e.Data)) AppendLog(e.Data); };
             p.Exited += (s, e) => tcs.TrySetResult(p.ExitCode);
-            ct.Register(() => { try { if (!p.HasExited) p.Kill(true); } catch { } tcs.TrySetCanceled(); });
+            using var cancelRegistration = ct.Register(() => { try { if (!p.HasExited) p.Kill(true); } catch { } tcs.TrySetCanceled(); });
             p.Start();
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();
-            return tcs.Task;
+            int exitCode = await tcs.Task;
+            // Let the last output lines reach the log before the process and its pipes are disposed
+            await p.WaitForExitAsync(ct);
+            return exitCode;
         }
 
         private string CurrentDumpShortHash()
@@ -877,7 +880,7 @@ namespace JoyRideTurboBuilder
             if (!File.Exists(vswhereExe)) return "";
             try
             {
-                var p = Process.Start(new ProcessStartInfo
+                using var p = Process.Start(new ProcessStartInfo
                 {
                     FileName = vswhereExe,
                     Arguments = "-latest -property installationPath",

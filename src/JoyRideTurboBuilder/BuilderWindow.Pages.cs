@@ -51,9 +51,11 @@ namespace JoyRideTurboBuilder
                 {
                     _playerNameBox.Text = string.IsNullOrEmpty(_playerName) ? "User" : _playerName;
                 }
-                SaveControlsConfig();
+                bool saved = SaveControlsConfig();
                 string msg = string.IsNullOrEmpty(_playerName) ? "User (default)" : "\"" + _playerName + "\"";
-                RefreshAvatarStatusUi("Saved racer name: " + msg + " (saves stay linked to your profile).");
+                RefreshAvatarStatusUi(saved
+                    ? "Saved racer name: " + msg + " (saves stay linked to your profile)."
+                    : "Racer name " + msg + " not saved - the settings files could not be written.");
             };
             var nameRow = new DockPanel { Margin = new Thickness(0, 0, 0, 9) };
             var btnSaveName = CreateActionButton("Save Name", "#2874A6", "#1B4F72", doSavePlayerName);

@@ -138,7 +138,7 @@ namespace JoyRideTurboBuilder
 
             var applyGfxButton = CreateActionButton("Save Settings", "#2874A6", "#1B4F72", delegate()
             {
-                SaveControlsConfig();
+                bool saved = SaveControlsConfig();
                 if (_gfxStatusText != null)
                 {
                     string resMode = _resScale == "3" ? "4K" : (_resScale == "1" ? "720p" : "1440p");
@@ -146,8 +146,10 @@ namespace JoyRideTurboBuilder
                     string apiMode = _gpuBackend == "vulkan" ? "Vulkan" : "D3D12";
                     string aaMode = _fxaaMode == "fxaa_extreme" ? "FXAA Extreme" : (_fxaaMode == "none" ? "FXAA Off" : "FXAA");
                     string msaaMode = _keepMsaa ? "4x MSAA" : "1x MSAA";
-                    _gfxStatusText.Text = "Saved! (" + resMode + ", " + fpsMode + ", " + apiMode + ", " + aaMode + ", " + msaaMode + ") - applies to Builder & direct launches.";
-                    _gfxStatusText.Foreground = B("#1C630C");
+                    _gfxStatusText.Text = saved
+                        ? "Saved! (" + resMode + ", " + fpsMode + ", " + apiMode + ", " + aaMode + ", " + msaaMode + ") - applies to Builder & direct launches."
+                        : "Not saved - builder_controls.ini or the game's jrt_controls.ini could not be written (read-only folder or file in use?).";
+                    _gfxStatusText.Foreground = B(saved ? "#1C630C" : "#8A4200");
                 }
             });
             applyGfxButton.Padding = new Thickness(16, 10, 16, 10);
@@ -453,7 +455,7 @@ namespace JoyRideTurboBuilder
             return sb.ToString().Trim();
         }
 
-        private void SaveControlsConfig()
+        private bool SaveControlsConfig()
         {
             try
             {
@@ -491,9 +493,11 @@ namespace JoyRideTurboBuilder
                     string exeCtrl = Path.Combine(Path.GetDirectoryName(_outputExe), "jrt_controls.ini");
                     File.WriteAllText(exeCtrl, BuildExeControlsIniText(BuildPadMapString(), GetEffectiveModelDataDir()));
                 }
+                return true;
             }
             catch
             {
+                return false;
             }
         }
 
